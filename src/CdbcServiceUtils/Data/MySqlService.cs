@@ -1,0 +1,150 @@
+using CdbcServiceUtils.Common;
+using Cdbc.Common.Data.Client;
+using Cdbc.Common.Data.Type;
+using Cdbc.Common.Utils;
+using MySql.Data.MySqlClient;
+using System;
+using System.Collections;
+using System.Data.Common;
+
+namespace CdbcServiceUtils.Data
+{
+    public class MySqlService : DbService
+    {
+        public MySqlService()
+            : base()
+        {
+        }
+
+        public MySqlService(ServiceInfo svcInfo)
+            : base(svcInfo)
+        {
+        }
+
+        public override DbConnection DbConnectionFromComm(ConnectionCommunicator connComm)
+        {
+            MySqlConnection conn = new MySqlConnection(getConnectionString(connComm));
+            return conn;
+        }
+
+        public override DbCommand DbCommandFromComm(CommandCommunicator cmdComm)
+        {
+            MySqlCommand cmd = new MySqlCommand();
+            CommandCommunicatorPropToDb(cmdComm, cmd);
+            return cmd;
+        }
+
+        public override DbDataAdapter DbDataAdapterFromComm(DataAdapterCommunicator adaptComm)
+        {
+            MySqlDataAdapter adapter = new MySqlDataAdapter();
+            if (adaptComm.SelectCommand != null)
+            {
+                adapter.SelectCommand = (MySqlCommand)DbCommandFromComm(adaptComm.SelectCommand);
+            }
+            if (adaptComm.UpdateCommand != null)
+            {
+                adapter.UpdateCommand = (MySqlCommand)DbCommandFromComm(adaptComm.UpdateCommand);
+            }
+            if (adaptComm.InsertCommand != null)
+            {
+                adapter.InsertCommand = (MySqlCommand)DbCommandFromComm(adaptComm.InsertCommand);
+            }
+            if (adaptComm.DeleteCommand != null)
+            {
+                adapter.DeleteCommand = (MySqlCommand)DbCommandFromComm(adaptComm.DeleteCommand);
+            }
+            adapter.UpdateBatchSize = adaptComm.UpdateBatchSize;
+            return adapter;
+        }
+
+        public override DbCommandBuilder DbCommandBuilderFromComm(CommandBuilderCommunicator cmdBuilComm)
+        {
+            MySqlCommandBuilder cmdBuilder = new MySqlCommandBuilder();
+            CommandBuilderCommunicatorPropToDb(cmdBuilComm, cmdBuilder);
+            return cmdBuilder;
+        }
+
+        public override CommandCommunicator DbCommandToComm(DbCommand cmd)
+        {
+            CommandCommunicator cmdComm = new CommandCommunicator();
+            DbCommandPropToCommunicator(cmd, cmdComm);
+            return cmdComm;
+        }
+
+        public override DbParameter DbParameterFromComm(ParameterCommunicator paraComm)
+        {
+            MySqlParameter paraDb = new MySqlParameter();
+            if (paraComm.MySqlDbType != null)
+            {
+                paraDb.MySqlDbType = paraComm.MySqlDbType.Value;
+            }
+            ParameterCommunicatorPropToDb(paraComm, paraDb);
+            return paraDb;
+        }
+
+        public override ParameterCommunicator DbParameterToComm(DbParameter paraDb)
+        {
+            ParameterCommunicator paraComm = new ParameterCommunicator();
+            DbParameterPropToCommunicator(paraDb, paraComm);
+            paraComm.MySqlDbType = (CdbcMySqlDbType?)(((MySqlParameter)paraDb).MySqlDbType);
+            return paraComm;
+        }
+
+        protected override void OpenDb(DbConnection conn, ConnectionCommunicator connComm)
+        {
+            base.OpenDb(conn, connComm);
+        }
+
+        public override bool CommandCollection_ExecuteMultiQuery(ref byte[] byteCmdCollection)
+        {
+            ArrayList cmdList = CdbcUtils.DeserializerBytes<ArrayList>(byteCmdCollection,
+                                svcInfo.Compress, svcInfo.Encrypt, svcInfo.AesKey, svcInfo.AesIV);
+            ArrayList rList = new ArrayList();
+            if (cmdList.Count <= 0)
+            {
+                throw new ArgumentNullException();
+            }
+            MySqlCommand cmd = (MySqlCommand)DbCommandFromComm((CommandCommunicator)cmdList[0]);
+            MySqlConnection conn = cmd.Connection;
+            ConnectionCommunicator connComm = ((CommandCommunicator)cmdList[0]).Connection;
+            try
+            {
+                OpenDb(conn, connComm);
+                MySqlTransaction tran = conn.BeginTransaction();
+                try
+                {
+                    for (int i = 0; i < cmdList.Count; i++)
+                    {
+                        CommandCommunicator cmdComm = (CommandCommunicator)cmdList[i];
+                        cmd = (MySqlCommand)DbCommandFromComm(cmdComm);
+                        if (SqlBlocker.IsDenyCommand(cmd, svcInfo))
+                        {
+                            throw new CdbcException("insufficient privileges. (cdbc service)");
+                        }
+                        cmd.Connection = conn;
+                        cmd.Transaction = tran;
+                        int num = cmd.ExecuteNonQuery();
+                        CopyCommandReturnValues(cmd, cmdComm);
+                        cmdComm.numReturn = num;
+                        rList.Add(cmdComm);
+                        loggerAudit.Info(String.Format("CommandCollection_ExecuteMultiQuery. (connectionString={0} Command={1} {2})",
+                                         connComm.ConnectionString, cmd.CommandText, svcInfo.ToString()));
+                    }
+                    byteCmdCollection = CdbcUtils.SerializerBytes(cmdList,
+                                         svcInfo.Compress, svcInfo.Encrypt, svcInfo.AesKey, svcInfo.AesIV);
+                    tran.Commit();
+                }
+                catch (Exception)
+                {
+                    tran.Rollback();
+                    throw;
+                }
+            }
+            finally
+            {
+                CloseDb(conn);
+            }
+            return true;
+        }
+    }
+}
