@@ -230,7 +230,7 @@ namespace CdbcServiceUtils.Common
         public override string ToString()
         {
             return string.Format("DatabaseProduct={0} UserId={1} ApplicationId={2} ClientIp={3} ",
-                DatabaseProduct, UserId, ApplicationId, accessInfo != null ? accessInfo.IpAddress : null);
+                DatabaseProduct, UserId, ApplicationId, accessInfo.IpAddress);
         }
 
 

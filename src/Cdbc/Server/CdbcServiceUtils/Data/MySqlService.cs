@@ -76,7 +76,7 @@ namespace CdbcServiceUtils.Data
             MySqlParameter paraDb = new MySqlParameter();
             if (paraComm.MySqlDbType != null)
             {
-                paraDb.MySqlDbType = paraComm.MySqlDbType.Value;
+                paraDb.MySqlDbType = (MySqlDbType)paraComm.MySqlDbType.Value;
             }
             ParameterCommunicatorPropToDb(paraComm, paraDb);
             return paraDb;

@@ -76,7 +76,7 @@ namespace CdbcServiceUtils.Data
             NpgsqlParameter paraDb = new NpgsqlParameter();
             if (paraComm.NpgsqlDbType != null)
             {
-                paraDb.NpgsqlDbType = paraComm.NpgsqlDbType.Value;
+                paraDb.NpgsqlDbType = (NpgsqlTypes.NpgsqlDbType)paraComm.NpgsqlDbType.Value;
             }
             ParameterCommunicatorPropToDb(paraComm, paraDb);
             return paraDb;

@@ -271,11 +271,11 @@ namespace CdbcServiceUtils.Utils
             {
                 case DatabaseProductType.Oracle:
                     return new OracleService(svcInfo);
-                case DatabaseProductType.MySql:
+                case DatabaseProductType.MySQL:
                     return new MySqlService(svcInfo);
-                case DatabaseProductType.Npgsql:
+                case DatabaseProductType.PostgreSQL:
                     return new NpgsqlService(svcInfo);
-                case DatabaseProductType.SqlServer:
+                case DatabaseProductType.SQLServer:
                     return new SqlServerService(svcInfo);
                 default:
                     throw new CdbcException("Unkonw database type");
