@@ -171,9 +171,13 @@ namespace CdbcService.Tests
 			f.Execute(db, procedure[dialect]);
 			CommandCommunicator cmd = ServiceFixture.Command(db, "cdbc_double");
 			cmd.CommandType = CommandType.StoredProcedure;
-			cmd = f.Call<CommandCommunicator>(f.Service.CommandBuilder_DeriveParameters, db, cmd);
-			Assert.Equal(new ParameterDirection?[] { ParameterDirection.Input, ParameterDirection.Output }, cmd.Parameters.Select(p => p.Direction));
-			Assert.EndsWith("b", cmd.Parameters[1].ParameterName);
+			CommandCommunicator derived = null;
+			// past the pool size (100): each call must give its connection back
+			for (int i = 0; i < 101; i++) {
+				derived = f.Call<CommandCommunicator>(f.Service.CommandBuilder_DeriveParameters, db, cmd);
+			}
+			Assert.Equal(new ParameterDirection?[] { ParameterDirection.Input, ParameterDirection.Output }, derived.Parameters.Select(p => p.Direction));
+			Assert.EndsWith("b", derived.Parameters[1].ParameterName);
 		}
 
 		[Fact]

@@ -256,6 +256,7 @@ namespace CdbcServiceUtils.Data
 					throw new CdbcException ("Unkonw databse type");
 			}
 
+			CloseDb (cmd.Connection);
 
 			loggerAudit.InfoFormat ("CommandBuilder_DeriveParameters. (connectionString={0} Command={1} {2})", cmdComm.Connection.ConnectionString,cmd.CommandText,svcInfo.ToString());
 
