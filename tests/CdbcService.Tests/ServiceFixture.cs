@@ -26,6 +26,7 @@ namespace CdbcService.Tests
 		public const string AppId = "app1", AppPsk = "app1-psk", UserId = "user1", UserPsk = "user1-psk";
 		public readonly string Dir = AppContext.BaseDirectory.Replace(Path.Combine("tests", "CdbcService.Tests"), Path.Combine("src", "Cdbc", "Server", "CdbcService"));
 		public readonly ICdbcService Service;
+		public readonly ChannelFactory<ICdbcService> Factory;
 		private readonly Process process;
 		private byte[] key, iv;
 		private bool secure;
@@ -38,7 +39,8 @@ namespace CdbcService.Tests
 			listener.Stop();
 			process = Process.Start(new ProcessStartInfo("dotnet", $"CdbcService.dll --urls http://127.0.0.1:{port}") { WorkingDirectory = Dir });
 			BasicHttpBinding binding = new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue };
-			Service = new ChannelFactory<ICdbcService>(binding, new EndpointAddress($"http://127.0.0.1:{port}/CdbcService.svc")).CreateChannel();
+			Factory = new ChannelFactory<ICdbcService>(binding, new EndpointAddress($"http://127.0.0.1:{port}/CdbcService.svc"));
+			Service = Factory.CreateChannel();
 			string version = null;
 			for (int i = 0; ; i++) {
 				try { Service.IsSupportedClientVersion("1.0", ref version); break; }
@@ -49,6 +51,7 @@ namespace CdbcService.Tests
 		public void Dispose()
 		{
 			process.Kill();
+			process.WaitForExit();
 		}
 
 		/// <summary>
