@@ -18,7 +18,7 @@ namespace CdbcService.Tests
 	public class RuleTests : IClassFixture<ServiceFixture>
 	{
 		private const string Blocked = "Your access may be temporarily blocked due to security reasons. Please try again after a certain amount of time.";
-		private const string Denied = "insufficient privileges. (cdbc service)";
+		private const string Denied = CdbcServiceUtils.Common.ServiceConsts.ExceptionMessageDeniedSql;
 		private readonly ServiceFixture f;
 		private readonly ConnectionCommunicator conn = new ConnectionCommunicator { ConnectionString = "mariadb" };
 
