@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Runtime.Serialization;
 using Cdbc.Common.Utils;
 using OtpNet;
 using Xunit;
@@ -24,6 +26,8 @@ namespace CdbcService.Tests
 			Assert.Equal(DBNull.Value, back.Rows[0]["a"]);
 			Assert.Equal(7, back.Rows[1]["a"]);
 			Assert.ThrowsAny<Exception>(() => CdbcUtils.DeserializerBytes<DataSet>(bytes, true, true, CdbcUtils.GetAesKeyFromString("other"), iv));
+			// a type that no payload carries is not read back
+			Assert.Throws<SerializationException>(() => CdbcUtils.DeserializerBytes<object>(CdbcUtils.SerializerBytes(new List<int>(), false, false, null, null)));
 		}
 
 		[Fact]

@@ -1,7 +1,11 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Text;
@@ -14,6 +18,29 @@ namespace Cdbc.Common.Utils
 	/// </summary>
 	public static class CdbcUtils
 	{
+		/// <summary>
+		/// Types that payloads hold beside Cdbc.Common's own, primitives and enums (DBNull travels as UnitySerializationHolder, a DataSet with a Version)
+		/// </summary>
+		private static readonly HashSet<Type> payloadTypes = new HashSet<Type> {
+			typeof(decimal), typeof(DateTime), typeof(DateTimeOffset), typeof(TimeSpan), typeof(Guid), typeof(Version),
+			typeof(DataSet), typeof(DataTable), typeof(ArrayList), Type.GetType("System.UnitySerializationHolder")
+		};
+
+		/// <summary>
+		/// Binds only the types of payloads, so that the bytes of a request create no other object
+		/// </summary>
+		private class PayloadBinder : SerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				Type type = Type.GetType(typeName + ", " + assemblyName);
+				if (type == null || !(type.Assembly == typeof(CdbcUtils).Assembly || type.IsPrimitive || type.IsEnum || payloadTypes.Contains(type))) {
+					throw new SerializationException("Type not allowed in a payload: " + typeName);
+				}
+				return type;
+			}
+		}
+
 		/// <summary>
 		/// Serialize an object, then GZip it when compress, then AES-encrypt it when encrypt
 		/// </summary>
@@ -54,7 +81,7 @@ namespace Cdbc.Common.Utils
 			if (compress) {
 				stream = new GZipStream(stream, CompressionMode.Decompress);
 			}
-			return (T)new BinaryFormatter().Deserialize(stream);
+			return (T)new BinaryFormatter { Binder = new PayloadBinder() }.Deserialize(stream);
 		}
 
 		public static T DeserializerBytes<T>(byte[] bytes)
