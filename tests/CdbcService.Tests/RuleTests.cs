@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Data;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -127,6 +128,17 @@ namespace CdbcService.Tests
 				ServiceFixture.Command(db, "INSERT INTO cdbc_deny VALUES (1)"),
 				ServiceFixture.Command(db, " drop table cdbc_deny") };
 			Assert.Equal(Denied, f.Refusal(f.Service.CommandCollection_ExecuteMultiQuery, db, commands));
+			DataTable rows = new DataTable();
+			rows.Columns.Add("id", typeof(int));
+			rows.Rows.Add(1);
+			DataAdapterCommunicator adapter = new DataAdapterCommunicator { SelectCommand = ServiceFixture.Command(db, "SELECT * FROM cdbc_deny"),
+				InsertCommand = ServiceFixture.Command(db, "DROP TABLE cdbc_deny"), dataTablePara = rows, updateType = DataAdapterCommunicator.UpdateType.DataTableUpdate };
+			Assert.Equal(Denied, f.Refusal(f.Service.DataAdapter_Update, db, adapter));
+			rows.AcceptChanges();
+			rows.Rows[0].Delete();
+			adapter.DeleteCommand = adapter.InsertCommand;
+			adapter.InsertCommand = null;
+			Assert.Equal(Denied, f.Refusal(f.Service.DataAdapter_Update, db, adapter));
 			Assert.Equal(0, Convert.ToInt32(f.Scalar(db, "SELECT COUNT(*) FROM cdbc_deny")));
 		}
 

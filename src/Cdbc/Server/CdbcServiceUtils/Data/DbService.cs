@@ -193,8 +193,9 @@ namespace CdbcServiceUtils.Data
 			}
 
 
-			//SelectCommand,UpdateCommand
-			if (SqlBlocker.IsDenyCommand (adapDb.SelectCommand, svcInfo) || SqlBlocker.IsDenyCommand (adapDb.UpdateCommand, svcInfo)) {
+			//SelectCommand,UpdateCommand,InsertCommand,DeleteCommand
+			if (SqlBlocker.IsDenyCommand (adapDb.SelectCommand, svcInfo) || SqlBlocker.IsDenyCommand (adapDb.UpdateCommand, svcInfo) ||
+			    SqlBlocker.IsDenyCommand (adapDb.InsertCommand, svcInfo) || SqlBlocker.IsDenyCommand (adapDb.DeleteCommand, svcInfo)) {
 				throw new CdbcException ("insufficient privileges. (cdbc service)");
 			}
 
