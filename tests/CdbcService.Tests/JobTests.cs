@@ -150,6 +150,12 @@ namespace CdbcService.Tests
 			adapter.updateType = DataAdapterCommunicator.UpdateType.DataTableUpdate;
 			Assert.Equal(1, f.Call<DataAdapterCommunicator>(f.Service.DataAdapter_Update, db, adapter).numReturn);
 			Assert.Equal(2, Convert.ToInt32(f.Scalar(db, "SELECT COUNT(*) FROM cdbc_item")));
+
+			// an adapter with only its own insert command
+			adapter = new DataAdapterCommunicator { InsertCommand = ServiceFixture.Command(db, "INSERT INTO cdbc_item VALUES (4, 'four')"),
+				dataTablePara = data.Tables[0].Clone(), updateType = DataAdapterCommunicator.UpdateType.DataTableUpdate };
+			adapter.dataTablePara.Rows.Add(4, "four");
+			Assert.Equal(1, f.Call<DataAdapterCommunicator>(f.Service.DataAdapter_Update, db, adapter).numReturn);
 		}
 
 		[Theory, InlineData("mariadb"), InlineData("postgresql")]

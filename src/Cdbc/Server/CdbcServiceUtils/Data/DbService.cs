@@ -212,7 +212,7 @@ namespace CdbcServiceUtils.Data
 			} 
 
 
-			loggerAudit.InfoFormat ("DataAdapter_Update. (SelectCommand={0} updateType={1} {2})", adapDb.SelectCommand.CommandText, adapComm.updateType,svcInfo.ToString());
+			loggerAudit.InfoFormat ("DataAdapter_Update. (SelectCommand={0} updateType={1} {2})", adapDb.SelectCommand?.CommandText, adapComm.updateType,svcInfo.ToString());
 
 
 
