@@ -177,9 +177,12 @@ namespace CdbcService.Tests
 			f.Execute(db, procedure[dialect]);
 			CommandCommunicator cmd = ServiceFixture.Command(db, "cdbc_double");
 			cmd.CommandType = CommandType.StoredProcedure;
+			CommandCommunicator unknown = ServiceFixture.Command(db, "cdbc_nosuch");
+			unknown.CommandType = CommandType.StoredProcedure;
 			CommandCommunicator derived = null;
-			// past the pool size (100): each call must give its connection back
+			// past the pool size (100): each call, failed or not, must give its connection back
 			for (int i = 0; i < 101; i++) {
+				Assert.False(f.Send(f.Service.CommandBuilder_DeriveParameters, db, unknown, out _));
 				derived = f.Call<CommandCommunicator>(f.Service.CommandBuilder_DeriveParameters, db, cmd);
 			}
 			Assert.Equal(new ParameterDirection?[] { ParameterDirection.Input, ParameterDirection.Output }, derived.Parameters.Select(p => p.Direction));

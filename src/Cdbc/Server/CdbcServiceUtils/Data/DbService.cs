@@ -231,33 +231,35 @@ namespace CdbcServiceUtils.Data
 
 
 
-			//Open DB
-			OpenDb (cmd.Connection, cmdComm.Connection);
+			try {
+				//Open DB
+				OpenDb (cmd.Connection, cmdComm.Connection);
 
 
-			//Drive parameters from the stored  procedure specified in the CommandText of the SqlCommand.
-			switch (DatabaseProduct) {
-				case DatabaseProductType.Oracle:
-					OracleCommandBuilder.DeriveParameters ((OracleCommand)cmd);
-					break;
+				//Drive parameters from the stored  procedure specified in the CommandText of the SqlCommand.
+				switch (DatabaseProduct) {
+					case DatabaseProductType.Oracle:
+						OracleCommandBuilder.DeriveParameters ((OracleCommand)cmd);
+						break;
 
-				case DatabaseProductType.MySQL:
-					MySqlCommandBuilder.DeriveParameters ((MySqlCommand)cmd);
-					break;
+					case DatabaseProductType.MySQL:
+						MySqlCommandBuilder.DeriveParameters ((MySqlCommand)cmd);
+						break;
 
-				case DatabaseProductType.PostgreSQL:
-					NpgsqlCommandBuilder.DeriveParameters ((NpgsqlCommand)cmd);
-					break;
+					case DatabaseProductType.PostgreSQL:
+						NpgsqlCommandBuilder.DeriveParameters ((NpgsqlCommand)cmd);
+						break;
 
-				case DatabaseProductType.SQLServer:
-					SqlCommandBuilder.DeriveParameters ((SqlCommand)cmd);
-					break;
+					case DatabaseProductType.SQLServer:
+						SqlCommandBuilder.DeriveParameters ((SqlCommand)cmd);
+						break;
 
-				default:
-					throw new CdbcException ("Unkonw databse type");
+					default:
+						throw new CdbcException ("Unkonw databse type");
+				}
+			} finally {
+				CloseDb (cmd.Connection);
 			}
-
-			CloseDb (cmd.Connection);
 
 			loggerAudit.InfoFormat ("CommandBuilder_DeriveParameters. (connectionString={0} Command={1} {2})", cmdComm.Connection.ConnectionString,cmd.CommandText,svcInfo.ToString());
 
