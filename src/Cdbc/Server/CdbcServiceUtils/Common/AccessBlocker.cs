@@ -7,9 +7,9 @@ namespace CdbcServiceUtils.Common
 {
     public class AccessBlocker
     {
-        private static MemoryCache cacheIdpsInfo = new MemoryCache("CdbcServiceIdpsCachingProvider");
+        private static MemoryCache cacheIdpsInfo = new MemoryCache(ServiceConsts.CdbcServiceIdpsCachingProviderName);
 
-        private static readonly ILog loggerSystem = LogManager.GetLogger("system");
+        private static readonly ILog loggerSystem = LogManager.GetLogger(ServiceConsts.SystemLogName);
 
    
         private static int FetalLogErrorCount = 5;

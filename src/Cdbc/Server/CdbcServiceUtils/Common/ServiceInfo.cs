@@ -12,8 +12,8 @@ namespace CdbcServiceUtils.Common
 {
     public class ServiceInfo : ServiceInfoCommunicator
     {
-        protected static readonly ILog loggerSystem = LogManager.GetLogger("system");
-        protected static readonly ILog loggerAudit = LogManager.GetLogger("audit");
+        protected static readonly ILog loggerSystem = LogManager.GetLogger(ServiceConsts.SystemLogName);
+        protected static readonly ILog loggerAudit = LogManager.GetLogger(ServiceConsts.AuditLogName);
 
         bool _HasError;
 
@@ -42,7 +42,7 @@ namespace CdbcServiceUtils.Common
 
             ServiceInfo svcInfo = new ServiceInfo();
 
-            CdbcConfigurationSectionHandler cdbcConfig = (CdbcConfigurationSectionHandler)ConfigurationManager.GetSection("cdbcService");
+            CdbcConfigurationSectionHandler cdbcConfig = (CdbcConfigurationSectionHandler)ConfigurationManager.GetSection(ServiceConsts.CdbcServiceConfigSection);
 
             if (AccessBlocker.IsBlockingIp(accessInfo, cdbcConfig.Idps, ref svcInfo))
             {
@@ -193,7 +193,7 @@ namespace CdbcServiceUtils.Common
 
         static public bool isSupportedClientVersion(string clientVersion, ref string serviceVersion)
         {
-            var cdbcConfig = (CdbcConfigurationSectionHandler)ConfigurationManager.GetSection("cdbcService");
+            var cdbcConfig = (CdbcConfigurationSectionHandler)ConfigurationManager.GetSection(ServiceConsts.CdbcServiceConfigSection);
 
             Version clientCurVer = new Version(clientVersion);
             serviceVersion = CdbcUtils.GetDllCurrentVersion(Assembly.GetExecutingAssembly().Location);

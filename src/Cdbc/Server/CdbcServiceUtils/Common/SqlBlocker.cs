@@ -8,7 +8,7 @@ namespace CdbcServiceUtils.Common
 {
     public static class SqlBlocker
     {
-        private static readonly ILog loggerAudit = LogManager.GetLogger("audit");
+        private static readonly ILog loggerAudit = LogManager.GetLogger(ServiceConsts.AuditLogName);
 
         public static bool IsDenyCommand(DbCommand cmd, ServiceInfo svcInfo)
         {

@@ -23,8 +23,8 @@ namespace CdbcServiceUtils.Data
 	{
 		protected ServiceInfo svcInfo;
 
-		protected static readonly ILog loggerSystem = LogManager.GetLogger("system");
-		protected static readonly ILog loggerAudit = LogManager.GetLogger("audit");
+		protected static readonly ILog loggerSystem = LogManager.GetLogger(ServiceConsts.SystemLogName);
+		protected static readonly ILog loggerAudit = LogManager.GetLogger(ServiceConsts.AuditLogName);
 
 		protected DbService ()
 		{
@@ -92,7 +92,7 @@ namespace CdbcServiceUtils.Data
 				//SelectCommand
 				adapDb.SelectCommand = DbCommandFromComm (adapComm.SelectCommandCollection [i]);
 				if (SqlBlocker.IsDenyCommand (adapDb.SelectCommand, svcInfo)) {
-					throw new CdbcException ("insufficient privileges. (cdbc service)");
+					throw new CdbcException (ServiceConsts.ExceptionMessageDeniedSql);
 				}
 
 				adapComm.numReturnCollection [i] = adapDb.Fill (adapComm.dataSetPara, adapComm.srcTableCollection [i]);
@@ -115,7 +115,7 @@ namespace CdbcServiceUtils.Data
 
 			//SelectCommand
 			if (SqlBlocker.IsDenyCommand (adapDb.SelectCommand, svcInfo)) {
-				throw new CdbcException ("insufficient privileges. (cdbc service)");
+				throw new CdbcException (ServiceConsts.ExceptionMessageDeniedSql);
 			}
 
 
@@ -145,7 +145,7 @@ namespace CdbcServiceUtils.Data
 
 			//SelectCommand
 			if (SqlBlocker.IsDenyCommand (adapDb.SelectCommand, svcInfo)) {
-				throw new CdbcException ("insufficient privileges. (cdbc service)");
+				throw new CdbcException (ServiceConsts.ExceptionMessageDeniedSql);
 			}
 
 			adapComm.dataTableReturn = adapDb.FillSchema (adapComm.dataTablePara, adapComm.SchemaType.Value);
@@ -196,7 +196,7 @@ namespace CdbcServiceUtils.Data
 			//SelectCommand,UpdateCommand,InsertCommand,DeleteCommand
 			if (SqlBlocker.IsDenyCommand (adapDb.SelectCommand, svcInfo) || SqlBlocker.IsDenyCommand (adapDb.UpdateCommand, svcInfo) ||
 			    SqlBlocker.IsDenyCommand (adapDb.InsertCommand, svcInfo) || SqlBlocker.IsDenyCommand (adapDb.DeleteCommand, svcInfo)) {
-				throw new CdbcException ("insufficient privileges. (cdbc service)");
+				throw new CdbcException (ServiceConsts.ExceptionMessageDeniedSql);
 			}
 
 
@@ -226,7 +226,7 @@ namespace CdbcServiceUtils.Data
 
 			//deny command block
 			if (SqlBlocker.IsDenyCommand (cmd, svcInfo)) {
-				throw new CdbcException ("insufficient privileges. (cdbc service)");
+				throw new CdbcException (ServiceConsts.ExceptionMessageDeniedSql);
 			}
 
 
@@ -288,7 +288,7 @@ namespace CdbcServiceUtils.Data
 
 				//SelectCommand
 				if (SqlBlocker.IsDenyCommand (cmdBuilderOra.DataAdapter.SelectCommand, svcInfo)) {
-					throw new CdbcException ("insufficient privileges. (cdbc service)");
+					throw new CdbcException (ServiceConsts.ExceptionMessageDeniedSql);
 				}
 
 
@@ -321,7 +321,7 @@ namespace CdbcServiceUtils.Data
 
 				//SelectCommand
 				if (SqlBlocker.IsDenyCommand (cmdBuilderMySql.DataAdapter.SelectCommand, svcInfo)) {
-					throw new CdbcException ("insufficient privileges. (cdbc service)");
+					throw new CdbcException (ServiceConsts.ExceptionMessageDeniedSql);
 				}
 
 
@@ -356,7 +356,7 @@ namespace CdbcServiceUtils.Data
 
 				//SelectCommand
 				if (SqlBlocker.IsDenyCommand (cmdBuilderNp.DataAdapter.SelectCommand, svcInfo)) {
-					throw new CdbcException ("insufficient privileges. (cdbc service)");
+					throw new CdbcException (ServiceConsts.ExceptionMessageDeniedSql);
 				}
 
 
@@ -390,7 +390,7 @@ namespace CdbcServiceUtils.Data
 
 				//SelectCommand
 				if (SqlBlocker.IsDenyCommand (cmdBuilderSql.DataAdapter.SelectCommand, svcInfo)) {
-					throw new CdbcException ("insufficient privileges. (cdbc service)");
+					throw new CdbcException (ServiceConsts.ExceptionMessageDeniedSql);
 				}
 
 				switch (cmdBuilderComm.CommandTypeToGet) {
@@ -441,7 +441,7 @@ namespace CdbcServiceUtils.Data
 
 			//Access control
 			if (SqlBlocker.IsDenyCommand (cmd, svcInfo)) {
-				throw new CdbcException ("insufficient privileges. (cdbc service)");
+				throw new CdbcException (ServiceConsts.ExceptionMessageDeniedSql);
 			}
 
 
@@ -493,7 +493,7 @@ namespace CdbcServiceUtils.Data
 			DbCommand cmd = DbCommandFromComm (cmdComm);
 
 			if (SqlBlocker.IsDenyCommand (cmd, svcInfo)) {
-				throw new CdbcException ("insufficient privileges. (cdbc service)");
+				throw new CdbcException (ServiceConsts.ExceptionMessageDeniedSql);
 			}
 
 			try {
@@ -557,7 +557,7 @@ namespace CdbcServiceUtils.Data
 
 
 			if (SqlBlocker.IsDenyCommand (cmd, svcInfo)) {
-				throw new CdbcException ("insufficient privileges. (cdbc service)");
+				throw new CdbcException (ServiceConsts.ExceptionMessageDeniedSql);
 			}
 
 			try { 
@@ -598,7 +598,7 @@ namespace CdbcServiceUtils.Data
 
 			CdbcConfigurationSectionHandler configuration;
 
-			configuration = (CdbcConfigurationSectionHandler)ConfigurationManager.GetSection("cdbcService");
+			configuration = (CdbcConfigurationSectionHandler)ConfigurationManager.GetSection(ServiceConsts.CdbcServiceConfigSection);
 
 			try
 			{

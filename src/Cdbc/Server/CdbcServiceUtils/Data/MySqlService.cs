@@ -119,7 +119,7 @@ namespace CdbcServiceUtils.Data
                         cmd = (MySqlCommand)DbCommandFromComm(cmdComm);
                         if (SqlBlocker.IsDenyCommand(cmd, svcInfo))
                         {
-                            throw new CdbcException("insufficient privileges. (cdbc service)");
+                            throw new CdbcException(ServiceConsts.ExceptionMessageDeniedSql);
                         }
                         cmd.Connection = conn;
                         cmd.Transaction = tran;

@@ -4,6 +4,7 @@ using System.Collections;
 using Cdbc.Common.Data.Client;
 using Oracle.ManagedDataAccess.Client;
 using Cdbc.Common.Utils;
+using CdbcServiceUtils.Common;
 using Cdbc.Common.Data.Type;
 
 namespace CdbcServiceUtils.Data
@@ -17,7 +18,7 @@ namespace CdbcServiceUtils.Data
 		/// Constructor
 		/// </summary>
 		public OracleService() : base() { }
-		public OracleService(CdbcServiceUtils.Common.ServiceInfo svcInfo) : base(svcInfo) { }
+		public OracleService(ServiceInfo svcInfo) : base(svcInfo) { }
 
 		private void GlobalizationCommunicatorPropToOracle(GlobalizationCommunicator globComm, OracleGlobalization globOra) {
 			globOra.Calendar = globComm.Calendar != string.Empty ? globComm.Calendar : globOra.Calendar;
@@ -200,9 +201,9 @@ namespace CdbcServiceUtils.Data
 					for (int i = 0;i < listCmdComm.Count;i++) {
 						CommandCommunicator comm = (CommandCommunicator)listCmdComm[i];
 						cmdOra = (OracleCommand)DbCommandFromComm(comm);
-						if (CdbcServiceUtils.Common.SqlBlocker.IsDenyCommand(cmdOra, svcInfo)) {
+						if (SqlBlocker.IsDenyCommand(cmdOra, svcInfo)) {
 							// SQL denied
-							throw (new Cdbc.Common.Data.Client.CdbcException("insufficient privileges. (cdbc service)"));
+							throw new CdbcException(ServiceConsts.ExceptionMessageDeniedSql);
 						}
 
 						cmdOra.Connection = connOra;

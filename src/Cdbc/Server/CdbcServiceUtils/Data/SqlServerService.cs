@@ -5,6 +5,7 @@ using System.Data.Common;
 using System.Collections;
 using Cdbc.Common.Data.Client;
 using Cdbc.Common.Utils;
+using CdbcServiceUtils.Common;
 
 namespace CdbcServiceUtils.Data
 {
@@ -17,7 +18,7 @@ namespace CdbcServiceUtils.Data
 		/// Constructor
 		/// </summary>
 		public SqlServerService() : base() { }
-		public SqlServerService(CdbcServiceUtils.Common.ServiceInfo svcInfo) : base(svcInfo) { }
+		public SqlServerService(ServiceInfo svcInfo) : base(svcInfo) { }
 
 		/// <summary>
 		/// Convert to SqlParameter from the Parameter communication class
@@ -183,9 +184,9 @@ namespace CdbcServiceUtils.Data
 					for (int i = 0;i < listCmdComm.Count;i++) {
 						CommandCommunicator comm = (CommandCommunicator)listCmdComm[i];
 						cmdSqlSer = (SqlCommand)DbCommandFromComm(comm);
-						if (CdbcServiceUtils.Common.SqlBlocker.IsDenyCommand(cmdSqlSer, svcInfo)) {
+						if (SqlBlocker.IsDenyCommand(cmdSqlSer, svcInfo)) {
 							// SQL denied
-							throw (new Cdbc.Common.Data.Client.CdbcException("insufficient privileges. (cdbc service)"));
+							throw new CdbcException(ServiceConsts.ExceptionMessageDeniedSql);
 						}
 
 						cmdSqlSer.Connection = connSqlSer;

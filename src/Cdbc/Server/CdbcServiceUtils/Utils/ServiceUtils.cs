@@ -9,7 +9,7 @@ namespace CdbcServiceUtils.Utils
 {
     public static class ServiceUtils
     {
-        private static log4net.ILog loggerSystem = log4net.LogManager.GetLogger("system");
+        private static log4net.ILog loggerSystem = log4net.LogManager.GetLogger(ServiceConsts.SystemLogName);
 
         public static bool Connection_Open(AccessInfo accessInfo, byte[] info,
                           ref byte[] byteConn, ref byte[] exception)
