@@ -12,7 +12,7 @@ namespace CdbcServiceUtils.Common
         private static readonly ILog loggerSystem = LogManager.GetLogger(ServiceConsts.SystemLogName);
 
    
-        private static int FetalLogErrorCount = 5;
+        private static int FatalLogErrorCount = 5;
 
 
         class AccessFailureInfo
@@ -84,7 +84,7 @@ namespace CdbcServiceUtils.Common
             return false;
         }
 
-        static internal bool IsBlockingAppication(IdpsElement idps, AccessInfo clientInfo, ref ServiceInfo svcInfo)
+        static internal bool IsBlockingApplication(IdpsElement idps, AccessInfo clientInfo, ref ServiceInfo svcInfo)
         {
             if (idps.Enabled)
             {
@@ -114,7 +114,7 @@ namespace CdbcServiceUtils.Common
             bool isBlock = false;
             long failureCount = 0L;
             string identifierValue = "";
-            long fetalErrorCount = 0;
+            long fatalErrorCount = 0;
 
             object cache = cacheIdpsInfo[keyFailureCount];
             AccessFailureInfo idpsInfo = new AccessFailureInfo();
@@ -137,7 +137,7 @@ namespace CdbcServiceUtils.Common
                     if (idpsInfo.IpAdressFailureCount >= idps.AccessBlockIpAdressFailureCount)
                     {
                         failureCount = idpsInfo.IpAdressFailureCount;
-                        fetalErrorCount = idpsInfo.IpAdressFailureCount % idps.AccessBlockIpAdressFailureCount;
+                        fatalErrorCount = idpsInfo.IpAdressFailureCount % idps.AccessBlockIpAdressFailureCount;
                         idpsInfo.BlockNumberOfTimes = idpsInfo.IpAdressFailureCount / idps.AccessBlockIpAdressFailureCount;
                         isBlock = true;
                         identifierValue = clientInfo.IpAddress;
@@ -148,7 +148,7 @@ namespace CdbcServiceUtils.Common
                     if (idpsInfo.ApplicationFailureCount >= idps.AccessBlockApplicationFailureCount)
                     {
                         failureCount = idpsInfo.ApplicationFailureCount;
-                        fetalErrorCount = idpsInfo.ApplicationFailureCount % idps.AccessBlockApplicationFailureCount;
+                        fatalErrorCount = idpsInfo.ApplicationFailureCount % idps.AccessBlockApplicationFailureCount;
                         idpsInfo.BlockNumberOfTimes = idpsInfo.ApplicationFailureCount / idps.AccessBlockApplicationFailureCount;
                         isBlock = true;
                         identifierValue = svcInfo.ApplicationId;
@@ -159,7 +159,7 @@ namespace CdbcServiceUtils.Common
                     if (idpsInfo.UserFailureCount >= idps.AccessBlockUserFailureCount)
                     {
                         failureCount = idpsInfo.UserFailureCount;
-                        fetalErrorCount = idpsInfo.UserFailureCount % idps.AccessBlockUserFailureCount;
+                        fatalErrorCount = idpsInfo.UserFailureCount % idps.AccessBlockUserFailureCount;
                         idpsInfo.BlockNumberOfTimes = idpsInfo.UserFailureCount / idps.AccessBlockUserFailureCount;
                         isBlock = true;
                         identifierValue = svcInfo.UserId;
@@ -177,7 +177,7 @@ namespace CdbcServiceUtils.Common
 
                 loggerSystem.ErrorFormat("Too many authorization errors , access from the {0} will be blocked for {1} seconds. ( Type={2}  Value={3} FailureCount={4} BlockNumberOfTimes={5} {6}). ", blockType.ToString(), blockedSeconds.ToString(), blockType.ToString(), identifierValue, failureCount, idpsInfo.BlockNumberOfTimes.ToString(), svcInfo); ;
 
-                if (idpsInfo.BlockNumberOfTimes % FetalLogErrorCount == 0 && fetalErrorCount == 0)
+                if (idpsInfo.BlockNumberOfTimes % FatalLogErrorCount == 0 && fatalErrorCount == 0)
                 {
                     loggerSystem.FatalFormat("Perhaps somebody is trying to attack the service. Access from the {0} will be blocked for {1} seconds. ( Type={2}  Value={3} FailureCount={4} BlockNumberOfTimes={5} {6}). ", blockType.ToString(), blockedSeconds.ToString(), blockType.ToString(), identifierValue, failureCount, idpsInfo.BlockNumberOfTimes.ToString(), svcInfo); ;
                 }

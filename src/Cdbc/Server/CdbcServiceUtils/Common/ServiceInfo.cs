@@ -63,7 +63,7 @@ namespace CdbcServiceUtils.Common
                 svcInfo.ConnectionToken = comm.ConnectionToken;
                 svcInfo.accessInfo = accessInfo;
 
-                if (AccessBlocker.IsBlockingAppication(cdbcConfig.Idps, accessInfo, ref svcInfo))
+                if (AccessBlocker.IsBlockingApplication(cdbcConfig.Idps, accessInfo, ref svcInfo))
                 {
                     // return if Application blocked.
                     return svcInfo;
