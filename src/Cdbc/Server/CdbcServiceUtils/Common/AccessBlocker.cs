@@ -175,11 +175,11 @@ namespace CdbcServiceUtils.Common
 
                 cacheIdpsInfo.Set(keyIsBlock, "1", new CacheItemPolicy() { AbsoluteExpiration = DateTime.Now.AddSeconds(blockedSeconds) });
 
-                loggerSystem.ErrorFormat("Too many authorization errors , access from the {0} will be blocked for {1} seconds. ( Type={2}  Value={3} FailureCount={4} BlockNumberOfTimes={5} {6}). ", blockType.ToString(), blockedSeconds.ToString(), blockType.ToString(), identifierValue, failureCount, idpsInfo.BlockNumberOfTimes.ToString(), svcInfo); ;
+                loggerSystem.ErrorFormat("Too many authorization errors , access from the {0} will be blocked for {1} seconds. ( Type={2}  Value={3} FailureCount={4} BlockNumberOfTimes={5} {6}). ", blockType.ToString(), blockedSeconds.ToString(), blockType.ToString(), identifierValue, failureCount, idpsInfo.BlockNumberOfTimes.ToString(), svcInfo);
 
                 if (idpsInfo.BlockNumberOfTimes % FatalLogErrorCount == 0 && fatalErrorCount == 0)
                 {
-                    loggerSystem.FatalFormat("Perhaps somebody is trying to attack the service. Access from the {0} will be blocked for {1} seconds. ( Type={2}  Value={3} FailureCount={4} BlockNumberOfTimes={5} {6}). ", blockType.ToString(), blockedSeconds.ToString(), blockType.ToString(), identifierValue, failureCount, idpsInfo.BlockNumberOfTimes.ToString(), svcInfo); ;
+                    loggerSystem.FatalFormat("Perhaps somebody is trying to attack the service. Access from the {0} will be blocked for {1} seconds. ( Type={2}  Value={3} FailureCount={4} BlockNumberOfTimes={5} {6}). ", blockType.ToString(), blockedSeconds.ToString(), blockType.ToString(), identifierValue, failureCount, idpsInfo.BlockNumberOfTimes.ToString(), svcInfo);
                 }
             }
 

@@ -105,7 +105,7 @@ namespace CdbcServiceUtils.Common
                                 AccessBlocker.AddAuthFailure(AccessBlocker.BlockerType.Application, svcInfo, accessInfo, cdbcConfig.Idps);
                                 throw new CdbcException("Application is not authorized.");
 
-                            };
+                            }
                             break;
                         default:
                             break;
@@ -147,14 +147,14 @@ namespace CdbcServiceUtils.Common
                             {
                                 loggerSystem.ErrorFormat("Not authorized , User not found. (AuthMethod={0} {1})", cdbcConfig.UserAuthority.AuthMethod, svcInfo);
                                 AccessBlocker.AddAuthFailure(AccessBlocker.BlockerType.User, svcInfo, accessInfo, cdbcConfig.Idps);
-                                throw new CdbcException("Not authorized."); ;
+                                throw new CdbcException("Not authorized.");
                             }
 
                             if (!CdbcUtils.VerifyOneTimePassword(userPsk, svcInfo.ConnectUTCTime, comm.AccessTokenUser))
                             {
                                 loggerSystem.ErrorFormat("User is not authorized. ({0})", svcInfo);
                                 AccessBlocker.AddAuthFailure(AccessBlocker.BlockerType.User, svcInfo, accessInfo, cdbcConfig.Idps);
-                                throw new CdbcException("Not authorized."); ;
+                                throw new CdbcException("Not authorized.");
                             }
                             break;
                         default:
@@ -193,8 +193,6 @@ namespace CdbcServiceUtils.Common
 
         static public bool isSupportedClientVersion(string clientVersion, ref string serviceVersion)
         {
-            var cdbcConfig = (CdbcConfigurationSectionHandler)ConfigurationManager.GetSection(ServiceConsts.CdbcServiceConfigSection);
-
             Version clientCurVer = new Version(clientVersion);
             serviceVersion = CdbcUtils.GetDllCurrentVersion(Assembly.GetExecutingAssembly().Location);
             Version svcCurVer = new Version(serviceVersion);

@@ -280,8 +280,7 @@ namespace CdbcServiceUtils.Data
 
 
 
-			DatabaseProductType databaseProduct= DatabaseProduct;
-			switch (databaseProduct) {
+			switch (DatabaseProduct) {
 			case DatabaseProductType.Oracle:
 				OracleCommandBuilder cmdBuilderOra = (OracleCommandBuilder)DbCommandBuilderFromComm (cmdBuilderComm);
 
@@ -596,18 +595,13 @@ namespace CdbcServiceUtils.Data
 		protected string getConnectionString(ConnectionCommunicator connComm)
 		{
 
-			CdbcConfigurationSectionHandler configuration;
-
-			configuration = (CdbcConfigurationSectionHandler)ConfigurationManager.GetSection(ServiceConsts.CdbcServiceConfigSection);
+			CdbcConfigurationSectionHandler configuration = (CdbcConfigurationSectionHandler)ConfigurationManager.GetSection(ServiceConsts.CdbcServiceConfigSection);
 
 			try
 			{
 				if (configuration.connectionStrings[connComm.ConnectionString] != null)
 				{
-					string connectionString = configuration.connectionStrings[connComm.ConnectionString].ConnectionString;
-
-
-					return connectionString;
+					return configuration.connectionStrings[connComm.ConnectionString].ConnectionString;
 				}
 				else
 				{
@@ -679,7 +673,7 @@ namespace CdbcServiceUtils.Data
 			if (cmdComm.Parameters != null) {
 				for (int i = 0; i < cmdComm.Parameters.Length; i++) {
 
-					ParameterCommunicator paraComm = (ParameterCommunicator)cmdComm.Parameters [i];
+					ParameterCommunicator paraComm = cmdComm.Parameters [i];
 
 					DbParameter paraDb = this.DbParameterFromComm (paraComm);
 
@@ -714,7 +708,7 @@ namespace CdbcServiceUtils.Data
 
 				for (int i = 0; i < cmdDb.Parameters.Count; i++) {
 
-					DbParameter paraDb = (DbParameter)cmdDb.Parameters [i];
+					DbParameter paraDb = cmdDb.Parameters [i];
 
 					ParameterCommunicator paraComm = this.DbParameterToComm (paraDb);
 

@@ -51,7 +51,6 @@ namespace CdbcServiceUtils.Data
 			cmd.ArrayBindCount = cmdComm.ArrayBindCount != null ? (int)cmdComm.ArrayBindCount : cmd.ArrayBindCount;
 			cmd.AddRowid = cmdComm.AddRowid != null ? (bool)cmdComm.AddRowid : cmd.AddRowid;
 			cmd.AddToStatementCache = cmdComm.AddToStatementCache != null ? (bool)cmdComm.AddToStatementCache : cmd.AddToStatementCache;
-			cmd.ArrayBindCount = cmdComm.ArrayBindCount != null ? (int)cmdComm.ArrayBindCount : cmd.ArrayBindCount;
 			cmd.BindByName = cmdComm.BindByName != null ? (bool)cmdComm.BindByName : cmd.BindByName;
 
 			CommandCommunicatorPropToDb(cmdComm, cmd);
@@ -116,7 +115,6 @@ namespace CdbcServiceUtils.Data
 			cmdComm.ArrayBindCount = ((OracleCommand)cmd).ArrayBindCount;
 			cmdComm.AddRowid = ((OracleCommand)cmd).AddRowid;
 			cmdComm.AddToStatementCache = ((OracleCommand)cmd).AddToStatementCache;
-			cmdComm.ArrayBindCount = ((OracleCommand)cmd).ArrayBindCount;
 			cmdComm.BindByName = ((OracleCommand)cmd).BindByName;
 
 			DbCommandPropToCommunicator(cmd, cmdComm);
