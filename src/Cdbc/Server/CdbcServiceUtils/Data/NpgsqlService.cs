@@ -99,7 +99,6 @@ namespace CdbcServiceUtils.Data
         {
             ArrayList cmdList = CdbcUtils.DeserializerBytes<ArrayList>(byteCmdCollection,
                                 svcInfo.Compress, svcInfo.Encrypt, svcInfo.AesKey, svcInfo.AesIV);
-            ArrayList rList = new ArrayList();
             if (cmdList.Count <= 0)
             {
                 throw new ArgumentNullException();
@@ -126,7 +125,6 @@ namespace CdbcServiceUtils.Data
                         int num = cmd.ExecuteNonQuery();
                         CopyCommandReturnValues(cmd, cmdComm);
                         cmdComm.numReturn = num;
-                        rList.Add(cmdComm);
                         loggerAudit.Info(String.Format("CommandCollection_ExecuteMultiQuery. (connectionString={0} Command={1} {2})",
                                          connComm.ConnectionString, cmd.CommandText, svcInfo.ToString()));
                     }

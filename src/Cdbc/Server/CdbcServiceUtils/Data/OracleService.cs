@@ -181,7 +181,6 @@ namespace CdbcServiceUtils.Data
 		override public bool CommandCollection_ExecuteMultiQuery(ref byte[] byteCmdCollection)
 		{
 			ArrayList listCmdComm = CdbcUtils.DeserializerBytes<ArrayList>(byteCmdCollection, svcInfo.Compress, svcInfo.Encrypt, svcInfo.AesKey, svcInfo.AesIV);
-			ArrayList resListCmdComm = new ArrayList();
 
 			if (listCmdComm.Count <= 0) { throw (new ArgumentNullException()); }
 
@@ -213,8 +212,6 @@ namespace CdbcServiceUtils.Data
 						CopyCommandReturnValues(cmdOra, comm);
 						/* Return execution result (number of lines) */
 						comm.numReturn = resultNum;
-
-						resListCmdComm.Add(comm);
 
 						// Output audit log.
 						loggerAudit.InfoFormat("CommandCollection_ExecuteMultiQuery. (connectionString={0} Command={1} {2})", connComm.ConnectionString, cmdOra.CommandText, svcInfo.ToString());
